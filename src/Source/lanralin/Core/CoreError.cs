@@ -1,0 +1,6 @@
+namespace Lanralin.Core
+{
+    public class CoreError
+    {
+    }
+}

@@ -1,0 +1,4 @@
+namespace Lanralin.Core {
+    public class CoreNotify {
+    }
+}
