@@ -84,7 +84,7 @@ namespace Lanralin.Core
 
       lock (m_ExpandedClusters)
       {
-        foreach (Cluster c in m_ExpandedClusters.Keys)
+        foreach (Cluster c in m_ExpandedClusters.Keys.ToList())
         {
           if (context == null || ClusterDependsOnContext(c, context))
           {
@@ -208,6 +208,7 @@ namespace Lanralin.Core
 
       }
       this.Expanded = false;
+      m_Query = null;
     }
 
 
@@ -227,7 +228,11 @@ namespace Lanralin.Core
     private bool Expanded
     {
       get { return m_expanded; }
-      set { m_expanded = value; }
+      set
+      {
+        m_expanded = value;
+        if (!value) lock (m_ExpandedClusters) m_ExpandedClusters.Remove(this);
+      }
     }
 
     /// <summary>
@@ -725,17 +730,26 @@ namespace Lanralin.Core
 
     private bool FixBeginSubtract()
     {
-      return false;
+      if (m_Elements.Count == 0 || m_Elements[0].Kind != ClusterElementKind.Operator) return false;
+      bool subtract = m_Elements[0].Symbol == "-";
+      m_Elements.RemoveAt(0);
+      // nothing to subtract from: the subtracted element goes too
+      if (subtract && m_Elements.Count > 0 && m_Elements[0].Kind != ClusterElementKind.Operator) m_Elements.RemoveAt(0);
+      return true;
     }
 
     private void FixTrailingOthersHeader()
     {
-
+      int last = m_Elements.Count - 1;
+      if (last >= 0 && m_Elements[last].Kind == ClusterElementKind.Header) m_Elements.RemoveAt(last);
     }
 
     private void FixTrailingOperator()
     {
-
+      int last = m_Elements.Count - 1;
+      // a unary operator applies to what stands before it, so it may end the cluster
+      if (last >= 0 && m_Elements[last].Kind == ClusterElementKind.Operator && !IsUnaryOp(GetOp(m_Elements[last].Symbol)))
+        m_Elements.RemoveAt(last);
     }
 
     /// <summary>
@@ -1045,7 +1059,7 @@ namespace Lanralin.Core
             throw new Exception("Illegal unary operator '" + oper + "'");
           if (oper == "in" || oper == "notin")
           {
-            if (right.Kind != FilterOp.Op || right.Value as string != ",")
+            if (right.Kind != FilterOp.Operator || right.Value as string != ",")
               throw new Exception("illegal in range operator");
           }
 
@@ -2732,6 +2746,7 @@ namespace Lanralin.Core
       m_topOp = op;
       m_topCount = count;
       m_topField = field;
+      m_Query = null;
     }
 
     public void GetTop(out TopOperator op, out int count, out string field)
@@ -2837,6 +2852,7 @@ namespace Lanralin.Core
     {
       m_Columns = new FieldInfoList();
       AddFields(columns);
+      m_Query = null;
     }
 
     public FieldInfoList Columns
@@ -2865,6 +2881,7 @@ namespace Lanralin.Core
         throw new AceException("Cluster InsertField() - bad column index {0} (count={1})", index, m_Columns.Count);
       }
       m_Columns.Insert(index, field);
+      m_Query = null;
     }
 
     public virtual void AddFields(FieldInfoList fields)

@@ -730,7 +730,8 @@ namespace Lanralin.Core
 
 			set
 			{
-				m_DataFullFileName = m_DataFile = value;
+				m_DataFile = value;
+				m_DataFullFileName = null;
 			}
 		}
 

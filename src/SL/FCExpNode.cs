@@ -106,7 +106,7 @@ namespace Lanralin.Core
 			if( Kind != node.Kind || !Value.Equals(node.Value ))
 				return false;
 			return (Kind != FilterOp.Operator) ? true : 
-				Operand1.IsEqualSlow(node.Operand1) && Operand2.IsEqualSlow(node.Operand2);
+				Operand1.IsEqualSlow(node.Operand1) && (Operand2 == null ? node.Operand2 == null : Operand2.IsEqualSlow(node.Operand2));
 		}
 		
 		public override string ToString( )
@@ -146,7 +146,7 @@ namespace Lanralin.Core
 
 			if( Operand2 == null )
 			{
-				return sRet + " " + Operand1.ToString();
+				return sRet + " " + sOp1;
 			}
 			string sOp2 = Operand2.ToString( );
 			if( Operand2.Kind == FilterOp.Operator && Cluster.Op2HigherPrec( Operand2.Value.ToString() ,sRet))

@@ -9,7 +9,7 @@ namespace Lanralin.Core
 
 		static FCLexer()
 		{
-			string[] keywords = { "select", "from", "where", "top", "bottom", "sortby", 
+			string[] keywords = { "select", "from", "where", "top", "bottom", "middle", "sortby", 
 				"headers", "groupby", "having", "context", "collect" };
 			m_Keywords = new HashSet<string>(keywords, StringComparer.OrdinalIgnoreCase);
 		}
@@ -82,7 +82,7 @@ namespace Lanralin.Core
 			// Trim off leading whitespace
 			if (src == (rx)@"^\s+")
 				src = rx.Post;
-			if (src == (rx)@"sort\s+by")
+			if (src == (rx)@"^sort\s+by")
 				src = "sortby" + rx.Post;
 			if (unquotedStr)
 			{

@@ -134,7 +134,7 @@ namespace Lanralin.Core {
         }
 
         private HistDataRequest ParseHistDataRequest(string s) {
-            if (s != (rx)@"^([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9\s]+);([\d-:]+);([\d-:]+)$")
+            if (s != (rx)@"^([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9]+);([a-zA-Z0-9\s]+);([\d-:\s]+);([\d-:\s]+)$")
                 return new HistDataRequest();
 
             try {
@@ -222,7 +222,7 @@ namespace Lanralin.Core {
         }
 
         private LanralinTradeRequest ParseHistDataRequest(string s) {
-            if (s != (rx)@"^([a-zA-Z0-9]+);(\d+);([\d-:]+)$")
+            if (s != (rx)@"^([a-zA-Z0-9]+);(\d+);([\d-:\s]+)$")
                 return new LanralinTradeRequest();
 
             try {
@@ -359,11 +359,20 @@ namespace Lanralin.Core {
 
         [DataMember]
         public string CompareField;
+
+        public override bool Equals(object obj) {
+            var o = obj as Stance;
+            return o != null && Type == o.Type && CompareField == o.CompareField;
+        }
+
+        public override int GetHashCode() {
+            return Type.GetHashCode() ^ (CompareField == null ? 0 : CompareField.GetHashCode());
+        }
     }
 
     public static class StanceValueExtension {
         public static string StyleString(this StanceValue sv) {
-            return sv == StanceValue.Default ? null : sv.ToString();
+            return sv == StanceValue.None ? null : sv.ToString();
         }
     }
 

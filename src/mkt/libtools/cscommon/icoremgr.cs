@@ -4,8 +4,6 @@
 
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using Dataflex = DataFlex;
-using Lanralin.Utility;
 
 using System.Xml.Xsl;
 using System.Timers;

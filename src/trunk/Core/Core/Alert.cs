@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml;
 using System.Linq.Expressions;
 using System.Runtime.Serialization;
-using Lanralin.Core.Variables;
 
 namespace Lanralin.Core
 {

@@ -113,7 +113,7 @@ namespace Lanralin.Core
 
         private ClusterRequest ParseClusterRequest(string s)
         {
-            if (s == (rx)@"^([a-zA-Z0-9]+),(\d+),(\d+),(\d+),(\d+)$")
+            if (s == (rx)@"^([a-zA-Z0-9]+),(-?\d+),(-?\d+),(-?\d+),(-?\d+)$")
             {
                 try
                 {

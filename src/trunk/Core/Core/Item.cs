@@ -31,6 +31,7 @@ namespace Lanralin.Core
         public Item(string fullSymbol):base(fullSymbol)
         {
             FullSymbol = fullSymbol;
+            RemoveOldStylePrefix();
         }
 
         [DataMember(Name = "FullSymbol")]

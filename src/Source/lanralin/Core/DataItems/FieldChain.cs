@@ -266,7 +266,7 @@ namespace Lanralin.Core {
                 return false;
             if (AggFunc != arg.AggFunc)
                 return false;
-            if (WavgField != arg.WavgField)
+            if (!Equals(WavgField, arg.WavgField))
                 return false;
             return true;
         }

@@ -58,6 +58,10 @@ namespace Lanralin.Core {
                 return false;
             return Msg == arg.Msg && Link == arg.Link && Time == arg.Time;
         }
+
+        public override string ToString() {
+            return Msg;
+        }
     }
 
     [DataContract(Namespace = "")]

@@ -110,7 +110,7 @@ namespace Lanralin.Core
 				return false;
 			}
 
-			if (! this.BaseCaption.Equals(alert.BaseCaption))
+			if (this.BaseCaption != alert.BaseCaption)
 			{
 				return false;
 			}

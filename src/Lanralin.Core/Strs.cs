@@ -1,0 +1,7 @@
+namespace Lanralin.Core
+{
+	public static class Strs
+	{
+		public const string solvelin = "solvelin";
+	}
+}
