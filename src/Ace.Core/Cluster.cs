@@ -165,8 +165,8 @@ namespace Lanralin.Core
         kind = ClusterElementKind.Header;
         symbol = GetHeaderSymbol(ihh);
       }
-      AddNeededPlusOp(index);
       m_Elements.Insert(index, new ClusterElement(symbol, kind, i.GetContextString()));
+      AddNeededPlusOp(index);
       this.Expanded = false;
       CheckIfSimple();
       m_Query = null;
@@ -219,7 +219,7 @@ namespace Lanralin.Core
       if (m_Elements.Count == 0 || idx == 0 || m_Elements.Count < idx) return;    // empty or first item
       if (m_Elements[idx - 1].Kind == ClusterElementKind.Operator) return;        // operator alreay there
 
-      m_Elements.Add(new ClusterElement("+", ClusterElementKind.Operator, null));
+      m_Elements.Insert(idx, new ClusterElement("+", ClusterElementKind.Operator, null));
     }
 
     /// <summary>
@@ -240,7 +240,7 @@ namespace Lanralin.Core
     /// </summary>
     public bool NeedRefresh
     {
-      get { return m_expanded; }
+      get { return !m_expanded; }
     }
 
     /// <summary>
@@ -3288,7 +3288,7 @@ namespace Lanralin.Core
 
 
     private static readonly Dictionary<string, int> OpLevel =  // precedence of where operators
-new Dictionary<string, int> { { "", 0 }, { "(", 0 }, { ")", 0 }, { ",", 1 }, { "or", 3 }, { "and", 2 }, { "not", 4 }, { "like", 6 }, { "notlike", 6 }, { "contains", 6 }, { "notcontains", 6 }, { "beginswith", 6 }, { "in", 7 }, { "notin", 7 }, { "=", 7 }, { "<>", 7 }, { "<=", 8 }, { ">=", 8 }, { "<", 8 }, { ">", 8 }, { "+", 9 }, { "-", 9 }, { "*", 10 }, { "/", 10 }, { "**", 11 } };
+new Dictionary<string, int> { { "", 0 }, { "(", 0 }, { ")", 0 }, { ",", 1 }, { "or", 2 }, { "and", 3 }, { "not", 4 }, { "like", 6 }, { "notlike", 6 }, { "contains", 6 }, { "notcontains", 6 }, { "beginswith", 6 }, { "in", 7 }, { "notin", 7 }, { "=", 7 }, { "<>", 7 }, { "<=", 8 }, { ">=", 8 }, { "<", 8 }, { ">", 8 }, { "+", 9 }, { "-", 9 }, { "*", 10 }, { "/", 10 }, { "**", 11 } };
 
     /// <summary>
     /// Clears Cluster cache

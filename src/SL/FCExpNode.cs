@@ -239,7 +239,7 @@ namespace Lanralin.Core
 				if (Operand2!=null)
 					Operand2 = Operand2.RemoveNode(r);
 				if (Operand1 == null) return Operand2;
-				if (Operand2 == null) return Operand1;
+				if (Operand2 == null && myop != "not") return Operand1;
 			}
 			return this;		
 		}

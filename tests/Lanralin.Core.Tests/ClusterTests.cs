@@ -172,6 +172,12 @@ namespace Lanralin.Core.Tests
 			cluster.AddRange(new[] { new Item("eee") });
 			Assert.Equal("ddd bbb ccc eee", Symbols(cluster.GetAllItems()));
 			Assert.Equal("ddd bbb ccc eee", Expand(cluster.Query));
+			Cluster inserted = Parse("FROM aaa + bbb");
+			inserted.GetAllItems();
+			Assert.False(inserted.NeedRefresh);
+			inserted.InsertItem(new Item("ccc"), 1);
+			Assert.True(inserted.NeedRefresh);
+			Assert.Equal("FROM aaa + ccc + bbb", inserted.Query);
 			Cluster simple = Parse("FROM aaa bbb");
 			simple.AddRange(new[] { new Item("ccc") });
 			Assert.Equal("FROM aaa bbb ccc", simple.Query);

@@ -61,10 +61,14 @@ namespace Lanralin.Core.Tests
 			Assert.Equal(field, fieldBack);
 			Assert.Equal("+1.23%", fieldBack.Formatter.ToString(0.0123, typeof(double), 0));
 
-			Alert alert = AlertTests.Load(AlertTests.AlertXml.Replace("Kind='Item' Value='aaa'", "Kind='Text' Value='aaa'"));
+			Alert alert = AlertTests.Load(AlertTests.AlertXml);
 			Alert alertBack = Json(alert);
 			Assert.Equal(alert.ParamsList.Take(7).Select(p => p.Value), alertBack.ParamsList.Take(7).Select(p => p.Value));
 			Assert.Equal(alert.ActionsList[0].KindName, alertBack.ActionsList[0].KindName);
+
+			var template = new AlertTemplateInfo("Cross", false, "crossed", null, true);
+			Assert.Equal(template, Json(template));
+			Assert.Equal("System.Double", Json(new LanralinDayScalarResponse { value = "5", Type = typeof(double).ToString() }).Type);
 		}
 
 		[Fact]

@@ -75,6 +75,7 @@ namespace Lanralin.Core.Tests
 			Assert.Equal(8.0, Eval("2 ** 3"));
 			Assert.Equal(true, Eval("last >= 50 and not last > 50"));
 			Assert.Equal(true, Eval("last > 60 or chg > 0"));
+			Assert.Equal(true, Eval("last > 40 or last < 0 and chg > 1"));
 			Assert.Equal(false, Eval("last <> 50"));
 			Assert.Equal(true, Eval("name = \"ALPHA\""));
 			Assert.Equal(true, Eval("last in (40, 60)"));
@@ -122,11 +123,14 @@ namespace Lanralin.Core.Tests
 			Assert.Throws<AceException>(() => new ExpNode(new Field("chg"), "+", 3.0, null));
 
 			tree = tree.AddFieldOpConstNode(true, new Field("name"), "contains", "a", null);
-			Assert.Equal("last > 5 and chg < 3 or name contains \"a\"", tree.ToString());
+			Assert.Equal("last > 5 and (chg < 3 or name contains \"a\")", tree.ToString());
 
 			ExpNode last = tree.FindLastFieldNode(new Field("last"), out op, out const1, out const2);
 			Assert.Equal(5.0, const1);
 			Assert.Equal("chg < 3 or name contains \"a\"", tree.RemoveNode(last).ToString());
+
+			tree = Cluster.ParseWhere(new FCLexer("not last > 5 and chg < 3"));
+			Assert.Equal("not last > 5", tree.RemoveNode(tree.FindLastFieldNode(new Field("chg"), out op, out const1, out const2)).ToString());
 		}
 	}
 }

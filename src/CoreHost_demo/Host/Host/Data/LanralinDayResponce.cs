@@ -45,6 +45,6 @@ namespace Lanralin.Core {
         public string value;
         
         [DataMember]
-        public System.Type Type;
+        public string Type;
     }
 }

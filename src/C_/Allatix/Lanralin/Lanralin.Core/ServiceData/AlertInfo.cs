@@ -435,7 +435,7 @@ namespace Lanralin.Core
 				{
 					return null;
 				}
-				return (ItemInfo)m_Value;
+				return m_Value == null || m_Value is ItemInfo ? (ItemInfo)m_Value : new ItemInfo(((Item)m_Value).FullSymbol, string.Empty);
 			}
 			set
 			{
@@ -819,10 +819,10 @@ namespace Lanralin.Core
 			}
 
 			return info.ChangeMode == this.ChangeMode &&
-				info.Caption.Equals(this.Caption) &&
+				info.Caption == this.Caption &&
 				info.IsCluster.Equals(this.IsCluster) &&
-				info.AlertMessage.Equals(this.AlertMessage) &&
-				info.Description.Equals(this.Description);
+				info.AlertMessage == this.AlertMessage &&
+				info.Description == this.Description;
 		}
 
 		// ------------------------------------------------------------------
