@@ -280,48 +280,48 @@ namespace Lanralin.Core
             {
                 return false;
             }
-            Alert above = obj as Alert;
-            if (above == null)
+            Alert other = obj as Alert;
+            if (other == null)
             {
                 return false;
             }
-            if (!ItemId.Equals(above.ItemId))
+            if (!ItemId.Equals(other.ItemId))
             {
                 return false;
             }
 
-            if (ClusterCondition != above.ClusterCondition)
+            if (ClusterCondition != other.ClusterCondition)
             {
                 return false;
             }
-            if (IsClusterAlert != above.IsClusterAlert)
+            if (IsClusterAlert != other.IsClusterAlert)
             {
                 return false;
             }
-            if (ParamsList.Count != above.ParamsList.Count)
+            if (ParamsList.Count != other.ParamsList.Count)
             {
                 return false;
             }
             for (int i = 0; i < ParamsList.Count; ++i)
             {
-                if (!ParamsList[i].Equals(above.ParamsList[i]))
+                if (!ParamsList[i].Equals(other.ParamsList[i]))
                 {
                     return false;
                 }
             }
-            if ((AndAlertsIds == null) != (above.AndAlertsIds == null))
+            if ((AndAlertsIds == null) != (other.AndAlertsIds == null))
             {
                 return false;
             }
-            if (AndAlertsIds != null && above.AndAlertsIds != null)
+            if (AndAlertsIds != null && other.AndAlertsIds != null)
             {
-                if (AndAlertsIds.Count != above.AndAlertsIds.Count)
+                if (AndAlertsIds.Count != other.AndAlertsIds.Count)
                 {
                     return false;
                 }
                 for (int i = 0; i < AndAlertsIds.Count; ++i)
                 {
-                    if (AndAlertsIds[i] != above.AndAlertsIds[i])
+                    if (AndAlertsIds[i] != other.AndAlertsIds[i])
                     {
                         return false;
                     }

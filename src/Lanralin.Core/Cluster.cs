@@ -1369,10 +1369,10 @@ namespace Lanralin.Core
             case ClusterElementKind.Header:
               if (filteredItems.Count > 0 && filteredItems[filteredItems.Count - 1].Kind == ClusterElementKind.Header)
               {
-                int level_0, level_1;
-                GetHeadId(filteredItems[filteredItems.Count - 1], out level_0);
-                string headID = GetHeadId(clusterItem, out level_1);
-                if (level_1 <= level_0) filteredItems.RemoveAt(filteredItems.Count - 1);
+                int prevLevel, level;
+                GetHeadId(filteredItems[filteredItems.Count - 1], out prevLevel);
+                string headID = GetHeadId(clusterItem, out level);
+                if (level <= prevLevel) filteredItems.RemoveAt(filteredItems.Count - 1);
               }
 
               if (i == inList.Count - 1 && !IsUserHead(clusterItem))
@@ -1441,7 +1441,7 @@ namespace Lanralin.Core
       // cluster context, used if no item context or headers contexts available
       string clusterContext = this.Context == null ? "" : this.Context.ToString();
       // true while inside a header that is shown collapsed
-      bool unexpand_unpacked = false;
+      bool insideCollapsed = false;
       bool stop = false;
 
       for (int i = 0; i <= l.Count; i++)
@@ -1503,19 +1503,19 @@ namespace Lanralin.Core
               break;
             }
 
-            unexpand_unpacked = false;
+            insideCollapsed = false;
           }
 
           if (stop) break;
 
-          if (!unexpand_unpacked)
+          if (!insideCollapsed)
           {
             localItemContexts.Push(new Tuple<string, int, string>(headId, headLevel, itemContext));
-            unexpand_unpacked = HeadersOption.Contains(headId);
+            insideCollapsed = HeadersOption.Contains(headId);
 
             if (!none)
             {
-              if (unexpand_unpacked)
+              if (insideCollapsed)
               {
                 // mark header as collapsed
                 m.Add(new ClusterElement(l[i].Symbol + "^(\\d+)-\\^".R()/"$1+^",
@@ -1530,7 +1530,7 @@ namespace Lanralin.Core
             }
           }
         }
-        else if (l[i].Kind == ClusterElementKind.Item && !unexpand_unpacked && !only)
+        else if (l[i].Kind == ClusterElementKind.Item && !insideCollapsed && !only)
         {
           m.Add(l[i]);
         }
@@ -3017,7 +3017,7 @@ namespace Lanralin.Core
       {
         s += "SELECT ";
         // retry serializing the columns a limited number of times
-        int listbar = 0;
+        int retries = 0;
         while (true)
         {
           try
@@ -3027,7 +3027,7 @@ namespace Lanralin.Core
           catch (Exception e)
           {
             Logger.WriteException(e, "Cluster.ToString() - serializing columns");
-            if (listbar++ > 10)
+            if (retries++ > 10)
             {
               throw new Exception("Cluster.tostring() rethrow: ", e);
             }

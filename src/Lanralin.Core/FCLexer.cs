@@ -59,7 +59,7 @@ namespace Lanralin.Core
 			}
 			else
 			{
-				t = NextToken0(unquotedStr);
+				t = ReadToken(unquotedStr);
 			}
 			return t;
 		}
@@ -67,11 +67,11 @@ namespace Lanralin.Core
 		{
 			if (m_Last == null)
 			{
-				m_Last = NextToken0(unquotedStr);
+				m_Last = ReadToken(unquotedStr);
 			}
 			return m_Last;					// We're peeking ahead.
 		}
-		private FCToken NextToken0(bool unquotedStr)
+		private FCToken ReadToken(bool unquotedStr)
 		{
 			string src = m_Current;
 			FCTokenKind tk = FCTokenKind.EOF;

@@ -70,8 +70,8 @@ namespace Lanralin.Core {
             Msgs = new List<MsgGroupItem>();
         }
 
-        public MsgGroup(string id, MsgGroupItem[] infoPageRows) {
-            Msgs = new List<MsgGroupItem>(infoPageRows);
+        public MsgGroup(string id, MsgGroupItem[] msgs) {
+            Msgs = new List<MsgGroupItem>(msgs);
             Id = id;
         }
 

@@ -198,7 +198,7 @@ namespace Lanralin.Core {
                 var list = s.Split('@');
                 var reqs = new LanralinTradeRequest[list.Length];
                 for (int i = 0; i < list.Length; i++) {
-                    reqs[i] = ParseHistDataRequest(list[i]);
+                    reqs[i] = ParseTradeRequest(list[i]);
                 }
                 return new MultiLanralinTradeRequest() {Requests = reqs};
             }
@@ -221,7 +221,7 @@ namespace Lanralin.Core {
             return base.ConvertTo(context, culture, value, destinationType);
         }
 
-        private LanralinTradeRequest ParseHistDataRequest(string s) {
+        private LanralinTradeRequest ParseTradeRequest(string s) {
             if (s != (rx)@"^([a-zA-Z0-9]+);(\d+);([\d-:\s]+)$")
                 return new LanralinTradeRequest();
 

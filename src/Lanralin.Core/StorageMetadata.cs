@@ -63,10 +63,10 @@ namespace Lanralin.Core
 			{
 				throw new Exception("bad xml: missing root 'Storage' element ");
 			}
-			string idx = null;
+			string symbol = null;
 			bool acct = false;
 			string fldr = relFolder;
-			bool nspace = false;
+			bool isUserNS = false;
 
 			bool isLocal = true;
 			if (isLocalFile.HasValue)
@@ -80,9 +80,9 @@ namespace Lanralin.Core
 			if (elMeta.HasAttributes)
 			{
 				var str = elMeta.GetAttribute("Symbol");
-				if ((String.IsNullOrEmpty(idx)) && (!String.IsNullOrEmpty(str)))
+				if ((String.IsNullOrEmpty(symbol)) && (!String.IsNullOrEmpty(str)))
 				{
-					idx = str;
+					symbol = str;
 				}
 
 				str = elMeta.GetAttribute("Folder");
@@ -105,7 +105,7 @@ namespace Lanralin.Core
 				if (!String.IsNullOrEmpty(str))
 				{
 					fldr = str;
-					nspace = true;
+					isUserNS = true;
 				}
 
 				str = elMeta.GetAttribute("DataFileKind");
@@ -128,7 +128,7 @@ namespace Lanralin.Core
 				}
 			}
 
-			if (String.IsNullOrEmpty(idx))
+			if (String.IsNullOrEmpty(symbol))
 			{
 				throw new Exception("bad xml: missing symbol attribute ");
 			}
@@ -141,9 +141,9 @@ namespace Lanralin.Core
 			}
 
 			var fileInfo = new UserFileInfo(
-				symbol: idx,
+				symbol: symbol,
 				nameSpace: fldr,
-				isUserNS: nspace,
+				isUserNS: isUserNS,
 				userFileType: userFileType,
 				isLocal: isLocal,
 				isAccount: acct,
