@@ -275,7 +275,7 @@ namespace Lanralin.Core
 				Caption = GetDefaultCaption();
 			}
 			ValueReadOnly = true;
-			DependentProps = ((int)paramKind < 31);
+			DependentProps = (paramKind < AlertParamKind.AnyValue);
 			Formula = formula;
 			Properties = props;
 		}
@@ -299,7 +299,7 @@ namespace Lanralin.Core
 				m_Value = GetParseValue(sValue, ParameterKind);
 			}
 
-			DependentProps = ((int)ParameterKind < 31);
+			DependentProps = (ParameterKind < AlertParamKind.AnyValue);
 			ValueReadOnly = true;
 		}
 

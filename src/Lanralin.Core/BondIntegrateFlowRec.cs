@@ -112,7 +112,7 @@ namespace Lanralin.Core
             InflationFactor = d;
 
             // optional fields
-            if (sa.Length > 17)
+            if (sa.Length > m_OldFieldsCount)
             {
                 DateTime dt2;
                 if (!DateTimeParser.TryParseExact(sa[17], out dt2))
