@@ -405,8 +405,7 @@ namespace Lanralin.Core
 				{
 					return null;
 				}
-				FieldInfo fInfo = new FieldInfo(f.FullSymbol, f.Symbol);
-				return fInfo;
+				return new FieldInfo(f.FullSymbol, f.Symbol);
 			}
 			set
 			{
@@ -646,11 +645,9 @@ namespace Lanralin.Core
 						return sval;
 					}
 				case AlertParamKind.Item:
-					Item item = new Item(sval);
-					return item;
+					return new Item(sval);
 				case AlertParamKind.Field:
-					Field fld = new Field(sval);
-					return fld;
+					return new Field(sval);
 				case AlertParamKind.Operator:
 					return AceOperator.Parse(sval);
 				default:
@@ -828,8 +825,7 @@ namespace Lanralin.Core
 		// ------------------------------------------------------------------
 		public override int GetHashCode()
 		{
-			int hash;
-			hash = ChangeMode.GetHashCode();
+			int hash = ChangeMode.GetHashCode();
 			if (Caption != null)
 			{
 				hash ^= Caption.GetHashCode();

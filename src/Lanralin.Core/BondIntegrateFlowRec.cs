@@ -41,8 +41,7 @@ namespace Lanralin.Core
             if (String.IsNullOrEmpty(s))
                 return false;
 
-            string re = @"\t";
-            string[] sa = Regex.Split(s, re);
+            string[] sa = Regex.Split(s, @"\t");
 
             if (sa.Length < m_OldFieldsCount)
                 return false;

@@ -37,8 +37,7 @@ namespace Lanralin.Core
             {
                 return;
             }
-            IEnumerable<ChartPointInfo> sorted = null;
-            sorted = this.OrderBy(pi => pi.Time);
+            IEnumerable<ChartPointInfo> sorted = this.OrderBy(pi => pi.Time);
             if (sorted != null)
             {
                 var chp = sorted.ToList();

@@ -388,7 +388,7 @@ namespace Lanralin.Core
           }
           else
           {
-            ChainNode chain = Core.GetCoreChain(ce.Symbol) as ChainNode;
+            ChainNode chain = Core.GetCoreChain(ce.Symbol);
             List<ClusterElement> chainElements = ConvertChain(chain, 1, hcnt++, ceContext);
             if (chainElements != null && chainElements.Count > 0)
             {
@@ -1371,7 +1371,7 @@ namespace Lanralin.Core
               {
                 int prevLevel, level;
                 GetHeadId(filteredItems[filteredItems.Count - 1], out prevLevel);
-                string headID = GetHeadId(clusterItem, out level);
+                GetHeadId(clusterItem, out level);
                 if (level <= prevLevel) filteredItems.RemoveAt(filteredItems.Count - 1);
               }
 
@@ -1670,7 +1670,7 @@ namespace Lanralin.Core
           case AggFunc.sum:
             return sum;
           case AggFunc.avg:
-            return count > 0 ? sum / ((double)count) : 0.0;
+            return count > 0 ? sum / count : 0.0;
           case AggFunc.max:
             if (count <= 0) return 0.0;
             if (maxT != null) return maxT;

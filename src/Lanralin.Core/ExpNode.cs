@@ -341,16 +341,16 @@ namespace Lanralin.Core
 				if( !left.HasValue && !d1.HasValue && (s1 == null) )
 					return CoreResult.BadEval;
                 if (left.HasValue && s2 == "")
-                    res = (double)left.Value;
+                    res = left.Value;
                 else if (d1.HasValue && s2 == "")
                     res = (d1.Value - DateTime.MinValue).TotalMilliseconds;
                 else if (s1 == "" && right.HasValue)
-                    res = -(double)right.Value;
+                    res = -right.Value;
                 else if (s1 == "" && d2.HasValue)
                     res = (DateTime.MinValue - d2.Value).TotalMilliseconds;
                 else if (left.HasValue && right.HasValue)
                 {
-                    res = (double)left.Value - (double)right.Value;
+                    res = left.Value - right.Value;
                     if (Math.Abs(res) < 1e-12)
                         res = 0;
                 }
@@ -439,11 +439,11 @@ namespace Lanralin.Core
                 else if (d1.HasValue && s3 == "")
                     res2 = (d1.Value - DateTime.MaxValue).TotalMilliseconds;
                 else if (s1 == "" && right2.HasValue)
-                    res2 = -(double)right2.Value;
+                    res2 = -right2.Value;
                 else if (s1 == "" && d3.HasValue)
                     res2 = (DateTime.MinValue - d3.Value).TotalMilliseconds;
                 else if (left.HasValue && right2.HasValue)
-                    res2 = (double)left.Value - (double)right2.Value;
+                    res2 = left.Value - right2.Value;
                 else if (d1.HasValue && d3.HasValue)
                     res2 = (d1.Value - d3.Value).TotalMilliseconds;
                 else if (s3 != null && s1 != null)

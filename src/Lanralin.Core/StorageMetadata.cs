@@ -277,9 +277,7 @@ namespace Lanralin.Core
 				}
 			}
 
-			bool isEditable = fileInfo.IsEditable;
-			string nspace = fileInfo.NameSpace;
-			field = new UserFieldInfo(sym, nspace, name, hdr, FileRootElement, isEditable, fmt, xlsRef);
+			field = new UserFieldInfo(sym, fileInfo.NameSpace, name, hdr, FileRootElement, fileInfo.IsEditable, fmt, xlsRef);
 			return null;
 		}
 
@@ -334,8 +332,7 @@ namespace Lanralin.Core
 			string path = string.Format("{0}/{1}", MetaRootElement, FieldsElement);
 			parentEl = doc.DocumentElement.SelectSingleNode(path) as XmlElement;
 			path = string.Format("Field[@Symbol={0}]", ToXPathLiteral(fldSymbol));
-			XmlElement fldEl = parentEl.SelectSingleNode(path) as XmlElement;
-			return fldEl;
+			return parentEl.SelectSingleNode(path) as XmlElement;
 		}
 
 		static string ToXPathLiteral(string value)
@@ -453,7 +450,7 @@ namespace Lanralin.Core
 			for (var i = 0; i < colChars.Length; i++)
 			{
 				number *= 26;
-				number += ((int)colChars[i] - (int)'A') + 1;
+				number += (colChars[i] - 'A') + 1;
 			}
 
 			return number;
