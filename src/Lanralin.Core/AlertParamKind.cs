@@ -6,8 +6,6 @@ using System.Security.Cryptography;
 using System.Drawing.Imaging;
 namespace Lanralin.Core
 {
-	#region enums: AlertParamKind,
-
 	[DataContract(Namespace = "")]
 	[Flags]
 	public enum AlertParamKind
@@ -42,6 +40,4 @@ namespace Lanralin.Core
 		Down,
 		Unknown
 	}
-
-	#endregion
 }

@@ -4,7 +4,6 @@ namespace Lanralin.Core
 	using System;
 	using System.Drawing.Text;
 	using System.Drawing.Drawing2D;
-	#region enums: FieldCategory, FieldAlignment, FieldSearchOptions, FilterOp,ClusterElementKind, ClusterOperator AggFunc, HistSqlDataKind, AceOperatorKind,
 
 	public enum FieldCategory
 	{
@@ -118,6 +117,4 @@ namespace Lanralin.Core
 		Range,
 		NotInRange
 	}
-
-	#endregion
 }
