@@ -287,7 +287,7 @@ namespace Lanralin.Core {
         [DataMember]
         public TradeInfoExList Values;
         /// <summary>
-        /// СЃСѓРјРјР°СЂРЅС‹Р№ РїРѕР»СѓС‡Р°СЃРѕРІРѕР№ РѕР±СЉРµРј Р·Р° РјРѕРјРµРЅС‚ time 
+        /// суммарный получасовой объем за момент time 
         /// </summary>
         [DataMember]    
         public TradeInfoEx TotalTradeInfo;
