@@ -1745,14 +1745,14 @@ namespace Lanralin.Core
               if (items[i].Context != null) context = new Context(items[i].Context);
               Context tempContext = Lanralin.Core.Context.MergeContexts(context, fi.Context);
 
-              object val1 = null;
-              object val2 = Core.GetData(UserId, item, fi, tempContext);
+              object weight = null;
+              object value = Core.GetData(UserId, item, fi, tempContext);
 
               if (IsWagg(fi.AggFunc))
               {
-                val1 = Core.GetData(UserId, item, fi.WavgField, tempContext);
+                weight = Core.GetData(UserId, item, fi.WavgField, tempContext);
               }
-              stack.Peek().Item3.Add(val2, val1);
+              stack.Peek().Item3.Add(value, weight);
             }
           }
         }
