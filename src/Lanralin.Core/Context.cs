@@ -34,7 +34,10 @@ namespace Lanralin.Core
 			{
 				if( key == null)
 					throw new AceException( "Context [] -> key is null value=" + (value ?? "null"));
-				Values[key] = value;
+				if (value == null)
+					Values.TryRemove(key, out value);
+				else
+					Values[key] = value;
 				m_Symbol = GetSymbolFromValues();
 			}
 		}
@@ -122,7 +125,7 @@ namespace Lanralin.Core
 			int ret = 0;
 			foreach (var kvp in Values)
 			{
-				ret ^= kvp.Key.GetHashCode() ^ kvp.Value.GetHashCode();
+				ret ^= StringComparer.OrdinalIgnoreCase.GetHashCode(kvp.Key) ^ kvp.Value.GetHashCode();
 			}
 			return ret;
 		}

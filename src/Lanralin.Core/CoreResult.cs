@@ -224,7 +224,7 @@ namespace Lanralin.Core {
 
         public class NewAocdayDbNotify : CoreNotify {
             public override string ToString() {
-                return "!notify:aocdaydb! db update";
+                return "!notify!aocdaydb! db update";
             }
         }
     }

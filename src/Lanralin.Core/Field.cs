@@ -76,6 +76,7 @@ namespace Lanralin.Core {
         
         private void SetFullSymbol(string value)
         {
+            Context = null;
             if (value == "" || (value.IndexOf('@') < 0 && value[value.Length - 1] != '}'))
             {
                 NameSpace = null;
@@ -133,7 +134,7 @@ namespace Lanralin.Core {
         public static bool IsValidNamspace(string ns) {
             if (string.IsNullOrEmpty(ns))
                 return true;
-            return Regex.IsMatch(ns, "^[a-zA-Z][A-Za-z!_\\d$]*");
+            return Regex.IsMatch(ns, "^[a-zA-Z][A-Za-z!_\\d$]*$");
         }
     }
 }

@@ -279,7 +279,7 @@ namespace Lanralin.Core {
             if (Formatter != null)
                 ret ^= Formatter.GetHashCode();
             if (Name != null)
-                ret ^= Name.GetHashCode();
+                ret ^= System.StringComparer.CurrentCultureIgnoreCase.GetHashCode(Name);
             if (Header != null)
                 ret ^= Header.GetHashCode();
             if (InternalId != null)

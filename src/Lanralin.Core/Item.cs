@@ -98,6 +98,7 @@ namespace Lanralin.Core
         /// <param name="fs"></param>
         private void SetFullSymbol(string fs)
         {
+            Context = null;
             if (fs == "")
             {
                 ViewType = null;

@@ -82,6 +82,7 @@ namespace Lanralin.Core.Tests
 			Assert.False(CoreResult.IsNic(CoreResult.NotAvailable));
 			Assert.True(CoreResult.IsCoreNotify(CoreResult.newTradeDayNotify.ToString()));
 			Assert.False(CoreResult.IsCoreNotify(CoreResult.newTradeDayNotify));
+			Assert.True(CoreResult.IsCoreNotify(CoreResult.newAocdayDbNotify.ToString()));
 		}
 
 		[Fact]
@@ -121,17 +122,32 @@ namespace Lanralin.Core.Tests
 			Assert.Equal(new Context("a:1,b:3"), merged);
 			Assert.Equal(merged, Context.MergeContexts(new Context("a:1,b:2"), new Context("b:3")));
 			Assert.Null(Context.MergeContexts((string)null, null));
+			var upperKey = new Context("");
+			upperKey["A"] = "1";
+			Assert.Equal(new Context("a:1").GetHashCode(), upperKey.GetHashCode());
+			context["b"] = null;
+			Assert.Equal(new object[] { "a:1", null, new Context("a:1") }, new object[] { context.ToString(), context["b"], context });
+			Assert.Equal(new Context("a:1").GetHashCode(), context.GetHashCode());
 
 			var item = new Item("{account:1}AAA@table");
 			Assert.Equal(new object[] { "aaa", "table", "1", "{account:1}aaa@table", "{account:1}aaa", "aaa@table" },
 				new object[] { item.Symbol, item.ViewType, item.Context["account"], item.FullSymbol, item.UniqueSymbol, item.NoContextSymbol });
 			Assert.Equal("aaa", new Item("aonline:aaa").Symbol);
+			item.FullSymbol = "bbb@table";
+			Assert.Equal(new object[] { "bbb", null }, new object[] { item.UniqueSymbol, item.Context });
 
 			var field = new Field("Last@ns@prov{account:1}");
 			Assert.Equal(new object[] { "last", "ns", "prov", "1", "last@ns@prov{account:1}", "last@ns" },
 				new object[] { field.Symbol, field.NameSpace, field.DataProvider, field.Context["account"], field.FullSymbol, field.SymbolWithNamSpace });
 			Assert.Equal("last@ns", new Field("last@ns").FullSymbol);
 			Assert.Throws<Exception>(() => new Field("last@1ns"));
+			Assert.Throws<Exception>(() => new Field("last@n s"));
+			field.FullSymbol = "last@ns";
+			Assert.Equal(new object[] { "last@ns", null }, new object[] { field.FullSymbol, field.Context });
+			var info = new FieldInfo("chg", null, "Change", null, "s", typeof(double), Formatter.DefaultPercent);
+			var upper = new FieldInfo(info) { Name = "CHANGE" };
+			Assert.Equal(info, upper);
+			Assert.Equal(info.GetHashCode(), upper.GetHashCode());
 		}
 	}
 }
