@@ -85,6 +85,7 @@ namespace Lanralin.Core
                 DateTime dt = DateTime.Now;
                 if (!DateTime.TryParse(at["CreateTime"].Value, out dt))
                 {
+                    dt = DateTime.Now;
                     Logger.WriteError("Alerts file: Bad attibute [CreateTime] type  in alert id {0} - set to now", Id);
                 }
                 Created = dt;

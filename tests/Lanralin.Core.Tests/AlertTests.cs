@@ -47,6 +47,9 @@ namespace Lanralin.Core.Tests
 			Assert.True(alert.Clone().Equals(alert));
 			again.ParamsList[1].Value = false;
 			Assert.False(again.Equals(alert.Clone()));
+
+			DateTime before = DateTime.Now;
+			Assert.InRange(Load(AlertXml.Replace("2024-03-04 10:00:00", "bad")).Created, before, DateTime.Now);
 		}
 
 		[Fact]
