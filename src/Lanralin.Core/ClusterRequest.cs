@@ -97,7 +97,7 @@ namespace Lanralin.Core
                 if (r != null)
                 {
                     string ret = "";
-                    foreach (ClusterRequest cr in r.Requests)
+                    foreach (ClusterRequest cr in r.Requests ?? new ClusterRequest[0])
                     {
                         if (ret != "")
                         {

@@ -120,7 +120,7 @@ namespace Lanralin.Core {
                 var reqs = value as MultiHistDataRequest;
                 if (reqs != null) {
                     string ret = "";
-                    foreach (var r in reqs.Requests) {
+                    foreach (var r in reqs.Requests ?? new HistDataRequest[0]) {
                         if (ret != "") ret = ret + "@";
                         ret += string.Format("{0};{1};{2};{3};{4};{5};{6}",
                                              r.ID, r.Seccode, r.DataKind, r.Cycle, r.TradeStage,
@@ -210,7 +210,7 @@ namespace Lanralin.Core {
                 var reqs = value as MultiLanralinTradeRequest;
                 if (reqs != null) {
                     string ret = "";
-                    foreach (var r in reqs.Requests) {
+                    foreach (var r in reqs.Requests ?? new LanralinTradeRequest[0]) {
                         if (ret != "") ret = ret + "@";
                         ret += string.Format("{0};{1};{2}",
                                              r.Symbol, r.LastCount, r.LastTime.ToString("dd-MM-yy HH:mm:ss"));

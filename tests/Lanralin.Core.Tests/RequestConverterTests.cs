@@ -53,6 +53,9 @@ namespace Lanralin.Core.Tests
 			Assert.Equal("", ((MultiHistDataRequest)TypeDescriptor.GetConverter(typeof(MultiHistDataRequest)).ConvertFromString("r1;a;b;c;d;99-99-17;01-01-17")).Requests[0].Seccode);
 			Assert.Null(((MultiLanralinTradeRequest)TypeDescriptor.GetConverter(typeof(MultiLanralinTradeRequest)).ConvertFromString("ta25;x;01-02-17")).Requests[0].Symbol);
 			Assert.Equal("", ((MultiClusterRequest)TypeDescriptor.GetConverter(typeof(MultiClusterRequest)).ConvertFromString("c1,1,2")).Requests[0].ClusterId);
+			Assert.Equal("", TypeDescriptor.GetConverter(typeof(MultiClusterRequest)).ConvertToString(new MultiClusterRequest()));
+			Assert.Equal("", TypeDescriptor.GetConverter(typeof(MultiHistDataRequest)).ConvertToString(new MultiHistDataRequest()));
+			Assert.Equal("", TypeDescriptor.GetConverter(typeof(MultiLanralinTradeRequest)).ConvertToString(new MultiLanralinTradeRequest()));
 		}
 	}
 }
