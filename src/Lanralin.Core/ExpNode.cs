@@ -115,7 +115,7 @@ namespace Lanralin.Core
 			if( Value != null )
 			{
 				if( Value is double )
-					sRet = ( (double) Value ).ToString("R");
+					sRet = ( (double) Value ).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
 				else
 					sRet = Value.ToString();
 			}

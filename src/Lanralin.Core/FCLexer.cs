@@ -155,7 +155,7 @@ namespace Lanralin.Core
 			else if (src == (rx)@"^[-+]?\d*\.\d+([eE][-+]?\d+)?")
 			{
 				tk = FCTokenKind.Double;
-				val = double.Parse(rx.D0);
+				val = double.Parse(rx.D0, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			else if (src == (rx)@"^[-+]?\d{10,}")
 			{

@@ -2,6 +2,8 @@ namespace Lanralin.Core.Tests
 {
 	using System;
 	using System.Collections.Generic;
+	using System.Globalization;
+	using System.Threading;
 	using ClusterQuery;
 	using Xunit;
 
@@ -47,6 +49,22 @@ namespace Lanralin.Core.Tests
 			Assert.Throws<AceException>(() => lex.PushBack(format));
 			Assert.Same(format, lex.NextToken());
 			Assert.Equal("x", lex.NextToken().Token);
+		}
+
+		[Fact]
+		public void DecimalsAreReadAndWrittenInAnyCulture()
+		{
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				Assert.Equal(1.5, new FCLexer("1.5").NextToken().Value);
+				Assert.Equal("last > 60.5", Cluster.ParseWhere(new FCLexer("last > 60.5")).ToString());
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]
