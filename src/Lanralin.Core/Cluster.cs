@@ -1498,7 +1498,7 @@ namespace Lanralin.Core
 
               Logger.WriteError("Cluster.collapse() - unexpected header level {0} in the middle of the cluster"
                 , headLevel);
-              m = new List<ClusterElement>(this.m_FilteredList);
+              m = new List<ClusterElement>(l);
               stop = true;
               break;
             }
@@ -2100,7 +2100,7 @@ namespace Lanralin.Core
           {
             if (field == m_Columns[i].FullSymbol)
             {
-              sf2ci.Add(sf, i);
+              sf2ci[sf] = i;
               break;
             }
           }
@@ -2899,11 +2899,11 @@ namespace Lanralin.Core
     }
 
     /// <summary>
-    /// Reloads filtered cluster from initial string
+    /// Reloads filtered cluster from its query, or from the string that last failed to parse
     /// </summary>
     public void Reload()
     {
-      if (m_StringToParse == null) return;
+      if (m_StringToParse == null) m_StringToParse = Query;
 
       try
       {

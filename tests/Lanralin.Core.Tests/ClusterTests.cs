@@ -139,6 +139,9 @@ namespace Lanralin.Core.Tests
 			Assert.Equal("0^^סהכ", Result("FROM aaa + ta HEADERS onlytotal"));
 			Assert.Equal("aaa 1-^ta.1^TA Index 0^^סהכ", Result("FROM aaa + ta WHERE last < 60 HEADERS empty"));
 			Assert.Equal("aaa 1+^ta.1^TA Index 0^^סהכ", Result("FROM aaa + ta HEADERS ta.1"));
+			Cluster levelZero = Parse("FROM aaa + '0-^user^Mine' + bbb");
+			levelZero.DoCollapse();
+			Assert.Equal("aaa 0-^user.1^Mine bbb", Symbols(levelZero.GetResultItems()));
 		}
 
 		[Fact]
@@ -156,6 +159,10 @@ namespace Lanralin.Core.Tests
 			Assert.Same(CoreResult.NotAvailable, cluster.GetCollectedData(3, 0));
 			Assert.Equal(80.0, cluster.GetLastCollectedValue("bbb", "last"));
 			Assert.Null(cluster.GetLastCollectedValue("bbb", "name"));
+
+			Cluster sorted = Parse("SELECT name, last FROM aaa + bbb SORTBY last DESC, last DESC COLLECT ON last");
+			sorted.DoFilter();
+			Assert.Equal("bbb aaa", Symbols(sorted.GetCollectedItems()));
 		}
 
 		[Fact]
@@ -212,6 +219,13 @@ namespace Lanralin.Core.Tests
 			Cluster unique = Parse("FROM aaa + bbb + aaa !");
 			unique.Remove(new Item("bbb"));
 			Assert.Equal("aaa", Symbols(unique.GetAllItems()));
+
+			Cluster reloaded = Parse("FROM ta");
+			reloaded.Remove(new Item("bbb"));
+			reloaded.GetAllItems();
+			m_Core.AddChain("ta", "TA Index", "aaa", "ddd", "bbb");
+			reloaded.Reload();
+			Assert.Equal("1-^ta.1^TA Index aaa ddd", Symbols(reloaded.GetAllItems()));
 		}
 
 		[Fact]
