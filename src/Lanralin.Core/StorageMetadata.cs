@@ -587,9 +587,9 @@ namespace Lanralin.Core
 					return false;
 				}
 			}
-			if (!String.IsNullOrEmpty(ContextColumn))
+			if (!String.IsNullOrEmpty(ContextColumn) || !String.IsNullOrEmpty(other.ContextColumn))
 			{
-				if (!ContextColumn.Equals(other.ContextColumn))
+				if (!String.Equals(ContextColumn, other.ContextColumn))
 				{
 					return false;
 				}

@@ -91,6 +91,10 @@ namespace Lanralin.Core.Tests
 			Assert.Equal("Sheet1:A1.B C", XlsFieldReference.GetDefault(0, true).KeyRef + " " + XlsFieldReference.GetDefault(0, true).FieldColumn);
 			XlsFieldReference.TryParse("Sheet1:A1", "A", out reference);
 			Assert.Equal(XlsFieldReference.GetDefault(0, false), XlsFieldReference.CreateNextColumn(reference));
+			XlsFieldReference withContext;
+			XlsFieldReference.TryParse("Sheet1:A1.B", "A", out withContext);
+			Assert.False(reference.Equals(withContext));
+			Assert.False(withContext.Equals(reference));
 
 			var field = new UserFieldInfo("yld", null, null, null, null, "number");
 			object converted;
